@@ -79,7 +79,7 @@ namespace KerbalDoom
                 GUI.color = slotColor;
             }
             // Yellow current/max pairs: bullets, shells, rockets, cells.
-            int[] rows = { 5, 11, 23, 17 }, maximums = { 400, 100, 50, 600 };
+            int[] rows = { 5, 11, 17, 23 }, maximums = { 400, 100, 50, 600 };
             for (int t = 0; t < 4; t++)
             {
                 Number(assets, Value(ammo, t), 288, rows[t], left, top, s, false, 3);

@@ -173,7 +173,14 @@ public sealed class CelestialBody : MonoBehaviour
 {
     public string bodyName = ""; public double Radius = 600000; public PQS pqsController;
     public Vector3d position { get { return transform.position; } }
-    Vector3d Local(Vector3d world) { return transform.InverseTransformDirection((Vector3)(world - position)); }
+    /// <summary>The body's rotation applied in double precision: its centre is far from the origin.</summary>
+    Vector3d Rotate(Vector3d v, bool inverse)
+    {
+        Quaternion q = transform.rotation; double x = inverse ? -q.x : q.x, y = inverse ? -q.y : q.y, z = inverse ? -q.z : q.z, w = q.w;
+        double tx = 2 * (y * v.z - z * v.y), ty = 2 * (z * v.x - x * v.z), tz = 2 * (x * v.y - y * v.x);
+        return new Vector3d(v.x + w * tx + (y * tz - z * ty), v.y + w * ty + (z * tx - x * tz), v.z + w * tz + (x * ty - y * tx));
+    }
+    Vector3d Local(Vector3d world) { return Rotate(world - position, true); }
     public double GetLatitude(Vector3d world, bool worldPosition = false) { Vector3d d = Local(world); return Math.Asin(Math.Max(-1, Math.Min(1, d.y / Math.Max(1e-9, d.magnitude)))) * 180 / Math.PI; }
     public double GetLongitude(Vector3d world, bool worldPosition = false) { Vector3d d = Local(world); return Math.Atan2(d.z, d.x) * 180 / Math.PI; }
     public double GetAltitude(Vector3d world) { return (world - position).magnitude - Radius; }
@@ -181,9 +188,7 @@ public sealed class CelestialBody : MonoBehaviour
     {
         double la = lat * Math.PI / 180, lo = lon * Math.PI / 180, r = Radius + alt;
         Vector3d local = new Vector3d(Math.Cos(la) * Math.Cos(lo), Math.Sin(la), Math.Cos(la) * Math.Sin(lo)) * r;
-        // Offsets in double precision: the body's centre is far from the origin.
-        Vector3 d = transform.TransformDirection((Vector3)local.normalized);
-        return position + new Vector3d(d.x, d.y, d.z).normalized * r;
+        return position + Rotate(local, false);
     }
     public double TerrainAltitude(double lat, double lon, bool allowNegative = false) { return 0; }
 }

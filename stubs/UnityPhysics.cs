@@ -25,7 +25,10 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
+        internal static readonly List<Collider> All = new List<Collider>();
         public bool enabled = true, isTrigger;
+        protected Collider() { All.Add(this); }
+        internal override void DestroyNow() { All.Remove(this); base.DestroyNow(); }
         static readonly Vector3[] corners = new Vector3[8];
         /// <summary>World AABB of a local box.</summary>
         protected Bounds WorldBounds(Vector3 center, Vector3 size)
@@ -166,8 +169,8 @@ namespace UnityEngine
         }
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
         {
-            foreach (Object o in Object.Live.ToArray())
-                if (o is Collider c && !c.destroyed && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || triggers != QueryTriggerInteraction.Ignore))
+            foreach (Collider c in Collider.All.ToArray())
+                if (!c.destroyed && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || triggers != QueryTriggerInteraction.Ignore))
                     yield return c;
         }
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
