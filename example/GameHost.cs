@@ -45,7 +45,7 @@ namespace KerbalDoom.Example
                 case "look": Input.Move(float.Parse(args[0], Invariant), float.Parse(args[1], Invariant)); Frames(1); break;
                 case "text": Input.Type(rest); Frames(1); break;
                 case "click": GUI.Click(rest); Frames(1); if (GUI.ClickPending) { Out.WriteLine("no control: " + rest); GUI.Click(null); } break;
-                case "type": GUI.TypeInto(rest); Frames(1); break;
+                case "type": if (rest.StartsWith("#")) GUI.TypeInto(rest.Substring(rest.IndexOf(' ') + 1), int.Parse(args[0].Substring(1), Invariant)); else GUI.TypeInto(rest); Frames(1); break;
                 case "slider": GUI.SetSlider(int.Parse(args[0], Invariant), float.Parse(args[1], Invariant)); Frames(1); break;
                 case "switch": FlightGlobals.ActiveVessel = FlightGlobals.Vessels.First(v => v.vesselName.StartsWith(rest, StringComparison.Ordinal)); Frames(1); break;
                 case "walk": Walk(float.Parse(rest, Invariant)); break;

@@ -66,23 +66,23 @@ namespace UnityEngine
         public static List<string> Drawn { get; private set; } = new List<string>();
         static List<string> drawing = new List<string>();
         static string click, typed; static readonly Dictionary<int, float> sliders = new Dictionary<int, float>();
-        static int sliderIndex;
+        static int sliderIndex, fieldIndex, typedIndex;
         /// <summary>Host: the next control drawn whose text starts with these words is clicked.</summary>
         public static void Click(string text) { click = text; }
-        /// <summary>Host: the next text field drawn returns this text.</summary>
-        public static void TypeInto(string text) { typed = text; }
+        /// <summary>Host: the index-th text field (from 1) drawn in the next frame returns this text.</summary>
+        public static void TypeInto(string text, int index = 1) { typed = text; typedIndex = index; }
         /// <summary>Host: the index-th slider (from 1) drawn in the next frame returns this value.</summary>
         public static void SetSlider(int index, float value) { sliders[index] = value; }
         public static bool ClickPending => click != null;
-        internal static void BeginFrame() { drawing = new List<string>(); sliderIndex = 0; }
-        internal static void EndFrame() { Drawn = drawing; sliders.Clear(); }
+        internal static void BeginFrame() { drawing = new List<string>(); sliderIndex = fieldIndex = 0; }
+        internal static void EndFrame() { Drawn = drawing; sliders.Clear(); typed = null; }
         internal static void Record(string kind, string text) { drawing.Add(kind + ": " + text); }
         internal static bool Clicked(string text)
         {
             if (click == null || text == null || !text.StartsWith(click, StringComparison.Ordinal)) return false;
             click = null; return true;
         }
-        internal static string TextField(string value) { Record("field", value); if (typed == null) return value; string t = typed; typed = null; return t; }
+        internal static string TextField(string value) { Record("field", value); return typed != null && ++fieldIndex == typedIndex ? typed : value; }
         internal static float Slider(float value, float min, float max)
         {
             sliderIndex++; Record("slider", sliderIndex + " " + value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));

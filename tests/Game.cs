@@ -14,13 +14,13 @@ namespace KerbalDoom.Tests
         public readonly StringWriter Log = new StringWriter();
         public readonly GameHost Host;
         public string Wad => Path.Combine(Root, "test.wad");
-        public Game(bool settings = true, byte[] wad = null)
+        public Game(bool settings = true, byte[] wad = null, string extra = "")
         {
             string repo = AppContext.BaseDirectory; while (!Directory.Exists(Path.Combine(repo, "GameData"))) repo = Path.GetDirectoryName(repo);
             string parts = Path.Combine(Root, "GameData/KerbalDoom/Parts"); Directory.CreateDirectory(parts);
             foreach (string f in Directory.GetFiles(Path.Combine(repo, "GameData/KerbalDoom/Parts"))) File.Copy(f, Path.Combine(parts, Path.GetFileName(f)));
             File.WriteAllBytes(Wad, wad ?? TestWad.Game());
-            if (settings) { Directory.CreateDirectory(Path.GetDirectoryName(Settings)); File.WriteAllText(Settings, "KERBAL_DOOM\n{\n\twadPath = " + Wad + "\n}\n"); }
+            if (settings) { Directory.CreateDirectory(Path.GetDirectoryName(Settings)); File.WriteAllText(Settings, "KERBAL_DOOM\n{\n\twadPath = " + Wad + "\n" + extra + "\n}\n"); }
             Host = new GameHost(Root, Log); UnityEngine.Random.InitState(7);
             DoomGlobalSettings.Load();
         }

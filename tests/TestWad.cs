@@ -61,7 +61,7 @@ namespace KerbalDoom.Tests
         public static IEnumerable<KeyValuePair<string, byte[]>> Map(string name)
         {
             int[] xs = { 0, 256, 288, 512, 544, 700, 768 }; int rooms = xs.Length - 1;
-            var things = new List<short[]> { new short[] { 64, 64, 0, 1, 7 }, new short[] { 400, 64, 0, 5, 7 }, new short[] { 450, 100, 0, 2001, 7 }, new short[] { 640, 64, 180, 3001, 7 } };
+            var things = new List<short[]> { new short[] { 64, 64, 0, 1, 7 }, new short[] { 400, 64, 0, 5, 7 }, new short[] { 450, 70, 0, 2001, 7 }, new short[] { 640, 64, 180, 3001, 7 } };
             var vertices = xs.SelectMany(x => new[] { new short[] { (short)x, 0 }, new short[] { (short)x, 128 } }).ToList();
             MemoryStream sectors = new MemoryStream(), sides = new MemoryStream(); BinaryWriter sw = new BinaryWriter(sectors), dw = new BinaryWriter(sides);
             for (int s = 0; s < rooms; s++) { bool door = s == 1 || s == 3; sw.Write((short)0); sw.Write((short)(door ? 0 : 128)); sw.Write(Name("FLOOR0_1")); sw.Write(Name("CEIL1_1")); sw.Write((short)160); sw.Write((short)0); sw.Write((short)0); }
