@@ -56,26 +56,27 @@ namespace KerbalDoom.Tests
         static byte[] Name(string n) => Encoding.ASCII.GetBytes(n.PadRight(8, '\0'));
         /// <summary>
         /// Six rooms in a row along x (0..768, y 0..128): start room, a door (x 256), a room with a
-        /// blue key and a shotgun, a blue-locked door (x 512), a room with an imp, and an exit line at x 700.
+        /// blue key and a shotgun, a blue-locked door (x 512), a room with an imp, and an exit line at x 700
+        /// (with lift, a walk-over lift line there instead, lowering the last room from 64).
         /// </summary>
-        public static IEnumerable<KeyValuePair<string, byte[]>> Map(string name)
+        public static IEnumerable<KeyValuePair<string, byte[]>> Map(string name, bool lift = false)
         {
             int[] xs = { 0, 256, 288, 512, 544, 700, 768 }; int rooms = xs.Length - 1;
             var things = new List<short[]> { new short[] { 64, 64, 0, 1, 7 }, new short[] { 400, 64, 0, 5, 7 }, new short[] { 450, 70, 0, 2001, 7 }, new short[] { 640, 64, 180, 3001, 7 } };
             var vertices = xs.SelectMany(x => new[] { new short[] { (short)x, 0 }, new short[] { (short)x, 128 } }).ToList();
             MemoryStream sectors = new MemoryStream(), sides = new MemoryStream(); BinaryWriter sw = new BinaryWriter(sectors), dw = new BinaryWriter(sides);
-            for (int s = 0; s < rooms; s++) { bool door = s == 1 || s == 3; sw.Write((short)0); sw.Write((short)(door ? 0 : 128)); sw.Write(Name("FLOOR0_1")); sw.Write(Name("CEIL1_1")); sw.Write((short)160); sw.Write((short)0); sw.Write((short)0); }
+            for (int s = 0; s < rooms; s++) { bool door = s == 1 || s == 3; sw.Write((short)(lift && s == 5 ? 64 : 0)); sw.Write((short)(door ? 0 : 128)); sw.Write(Name("FLOOR0_1")); sw.Write(Name("CEIL1_1")); sw.Write((short)160); sw.Write((short)0); sw.Write((short)(lift && s == 5 ? 1 : 0)); }
             void Side(int sector, string middle, string upper) { dw.Write((short)0); dw.Write((short)0); dw.Write(Name(upper)); dw.Write(Name("-")); dw.Write(Name(middle)); dw.Write((short)sector); }
             var lines = new List<short[]>(); var segs = new List<short[]>(); int sideCount = 0;
             int Line(int a, int b, int special, int right, int left, string middle, string upper)
             {
                 Side(right, middle, upper); int r = sideCount++, l = -1; if (left >= 0) { Side(left, "-", upper); l = sideCount++; }
-                lines.Add(new short[] { (short)a, (short)b, (short)(left >= 0 ? 4 : 1), (short)special, 0, (short)r, unchecked((short)(l < 0 ? 0xffff : l)) }); return lines.Count - 1;
+                lines.Add(new short[] { (short)a, (short)b, (short)(left >= 0 ? 4 : 1), (short)special, (short)(special == 88 ? 1 : 0), (short)r, unchecked((short)(l < 0 ? 0xffff : l)) }); return lines.Count - 1;
             }
             int[] boundary = new int[xs.Length];
             for (int i = 0; i < xs.Length; i++)
                 boundary[i] = i == 0 ? Line(0, 1, 0, 0, -1, "STARTAN2", "-") : i == xs.Length - 1 ? Line(2 * i + 1, 2 * i, 0, rooms - 1, -1, "STARTAN2", "-")
-                    : Line(2 * i + 1, 2 * i, i == 1 ? 1 : i == 3 ? 26 : i == 5 ? 52 : 0, i - 1, i, "-", "BIGDOOR1");
+                    : Line(2 * i + 1, 2 * i, i == 1 ? 1 : i == 3 ? 26 : i == 5 ? (lift ? 88 : 52) : 0, i - 1, i, "-", "BIGDOOR1");
             var subsectors = new List<short[]>();
             for (int s = 0; s < rooms; s++)
             {
