@@ -198,6 +198,7 @@ namespace KerbalDoom.Tests
                 Assert.Contains("MAP01 пройдена", g.Output);
                 g.Run("key F7", "click Вернуть всех");
                 Assert.Null(g.Field<DoomMapWorld>("mapWorld")); Assert.Equal(new Vector3(4, .5f, 0), g.Host.Kerbal.transform.position);
+                Assert.DoesNotContain("EXCEPTION", g.Output);
             }
         }
 
