@@ -154,6 +154,33 @@ namespace KerbalDoom.Tests
         }
 
         [Fact]
+        public void ChainsawReachesShortAndRocketsSplash()
+        {
+            using (Game g = new Game())
+            {
+                g.Run("scene flight", "key F7", "click 5", "slider 1 6", "click +  Зомби-солдат", "click Тест: HP", "key F7", "key F8");
+                DoomInventory.Give(g.Host.Kerbal, "kdChainsaw"); DoomInventory.Give(g.Host.Kerbal, "kdRocketLauncher");
+                g.Run("frames 50", "key Alpha7", "hold Mouse0", "frames 30", "release Mouse0");
+                Assert.All(g.Field<List<DoomEnemy>>("enemies"), e => Assert.Equal(20, e.Health));
+                g.Run("key Alpha5", "hold Mouse0", "frames 30", "release Mouse0");
+                Assert.Equal(49, g.Field<int[]>("ammo")[2]);
+                Assert.True(g.Field<List<DoomEnemy>>("enemies").Count(e => e.Dead) >= 2);
+            }
+        }
+
+        [Fact]
+        public void MapsAreRefusedHighAboveTheGround()
+        {
+            using (Game g = new Game())
+            {
+                g.Run("scene flight");
+                g.Host.Kerbal.Landed = false; g.Host.Kerbal.heightFromTerrain = 600;
+                g.Run("key F7", "click Карты DOOM", "click Загрузить карту рядом");
+                Assert.Contains("Для ходьбы по карте выбери поверхность", g.Output); Assert.Null(g.Field<DoomMapWorld>("mapWorld"));
+            }
+        }
+
+        [Fact]
         public void StatusBarDrawsRocketsAboveCells()
         {
             using (Game g = new Game())
