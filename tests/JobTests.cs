@@ -156,6 +156,9 @@ namespace KerbalDoom.Tests
                 Assert.Equal(1, DoomScenario.Instance.BestWave);
                 g.Host.Kerbal.transform.position = new Vector3(700, .5f, 0); g.Run("frames 2");
                 Assert.Contains("Защита остановлена", g.Output); Assert.False(DoomScenario.Instance.Defending);
+                g.Host.Kerbal.transform.position = new Vector3(4, .5f, 0); g.Run("key F7", "click Волны", "click Защищать: Mun Base", "key F7");
+                g.Host.Ship.rootPart.explode(); g.Run("frames 2");
+                Assert.Contains("Защита закончена: корабль потерян", g.Output);
             }
         }
 
