@@ -142,7 +142,7 @@ namespace KerbalDoom.Example
             FlightGlobals.ActiveVessel = FlightGlobals.Vessels.FirstOrDefault(v => save != null && v.vesselName == save.GetValue("active")) ?? Kerbal;
             Camera camera = new GameObject("FlightCamera").AddComponent<FlightCamera>().gameObject.AddComponent<Camera>();
             FlightCamera.fetch = camera.GetComponent<FlightCamera>(); FlightCamera.fetch.mainCamera = camera;
-            new GameObject("CameraManager").AddComponent<CameraManager>(); CameraManager.Instance = UnityEngine.Object.FindObjectsOfType<CameraManager>()[0];
+            CameraManager.Instance = new GameObject("CameraManager").AddComponent<CameraManager>();
             new GameObject("UIMaster").AddComponent<KSP.UI.UIMasterController>();
             FollowCamera();
         }
