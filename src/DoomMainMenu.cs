@@ -157,7 +157,10 @@ namespace KerbalDoom
             settings.WadPath = GUILayout.TextField(settings.WadPath ?? "");
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Прочитать WAD / обновить оформление"))
+            {
+                status = "Сохраняются общие настройки мода. Изменения применяются при следующем входе в полёт.";
                 TryLoadArt();
+            }
             GUILayout.EndHorizontal();
 
             // Everything outside the scroll view needs about 425 units; the view keeps at least

@@ -19,8 +19,9 @@ namespace KerbalDoom.Tests
             {
                 g.Run("scene mainmenu", "click KERBAL DOOM", "screen");
                 Assert.Contains("DOOM2.WAD не найден", g.Output);
-                g.Run("type " + g.Wad, "click Прочитать WAD", "frames 1", "screen");
-                Assert.Contains("texture: KerbalDoom/M_DOOM", g.Output);
+                g.Run("type " + g.Wad, "click Прочитать WAD", "frames 1");
+                string drawn = string.Join("\n", GUI.Drawn);
+                Assert.Contains("texture: KerbalDoom/M_DOOM", drawn); Assert.Contains("Сохраняются общие настройки", drawn); Assert.DoesNotContain("WAD не найден", drawn);
                 g.Run("slider 1 4.5", "type #2 F7", "click Случайные встречи", "click Сохранить");
                 ConfigNode saved = ConfigNode.Load(g.Settings).GetNode("KERBAL_DOOM");
                 Assert.Equal(g.Wad, saved.GetValue("wadPath"));
