@@ -39,9 +39,9 @@ namespace KerbalDoom.Example
             {
                 case "scene": Scene(rest, null); break;
                 case "frames": Frames(int.Parse(rest, Invariant)); break;
-                case "key": Input.Press(Key(rest)); Frames(1); break;
-                case "hold": Input.Hold(Key(rest), true); break;
-                case "release": Input.Hold(Key(rest), false); break;
+                case "key": if (Key(rest) is KeyCode pressed) { Input.Press(pressed); Frames(1); } break;
+                case "hold": if (Key(rest) is KeyCode held) Input.Hold(held, true); break;
+                case "release": if (Key(rest) is KeyCode released) Input.Hold(released, false); break;
                 case "look": Input.Move(float.Parse(args[0], Invariant), float.Parse(args[1], Invariant)); Frames(1); break;
                 case "text": Input.Type(rest); Frames(1); break;
                 case "click": GUI.Click(rest); Frames(1); if (GUI.ClickPending) { Out.WriteLine("no control: " + rest); GUI.Click(null); } break;
@@ -59,7 +59,11 @@ namespace KerbalDoom.Example
             }
         }
 
-        static KeyCode Key(string name) { return name == "Mouse0" ? KeyCode.Mouse0 : (KeyCode)Enum.Parse(typeof(KeyCode), name, true); }
+        KeyCode? Key(string name)
+        {
+            if (Enum.GetNames(typeof(KeyCode)).Contains(name, StringComparer.OrdinalIgnoreCase)) return (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+            Out.WriteLine("unknown key: " + name); return null;
+        }
 
         public void Frames(int count)
         {
@@ -183,19 +187,19 @@ namespace KerbalDoom.Example
             return best;
         }
 
-        /// <summary>The active vessel lands on the body; the bodies move so the landing site stays at the origin.</summary>
+        /// <summary>The active vessel lands on the body where it stands by the landing site: the bodies move so the site stays at the origin.</summary>
         void Goto(string name)
         {
             CelestialBody target = name == "Kerbin" ? Kerbin : Mun, other = target == Kerbin ? Mun : Kerbin; Vessel v = FlightGlobals.ActiveVessel;
             if (v.mainBody == target) return;
-            MoveTo(v, target); v.SetPosition(target.GetWorldSurfacePosition(0, 90, v.isEVA ? .5 : 0)); v.Landed = true; Frames(1);
+            MoveTo(v, target); v.Landed = true; Frames(1);
         }
         void MoveTo(Vessel v, CelestialBody target)
         {
-            CelestialBody old = v.mainBody; Vector3 far = new Vector3(5e6f, 0, 0);
-            Vector3 delta = far - old.transform.position; old.transform.position = far; target.transform.position = new Vector3(0, -(float)target.Radius, 0);
+            CelestialBody old = v.mainBody; Vector3 far = new Vector3(5e6f, 0, 0), near = new Vector3(0, -(float)target.Radius, 0);
+            Vector3 delta = far - old.transform.position, moved = near - target.transform.position; old.transform.position = far; target.transform.position = near;
             foreach (Vessel other in FlightGlobals.Vessels.Where(x => x != v))
-                if (other.mainBody == old) { other.transform.position += delta; other.loaded = false; } else if (other.mainBody == target) other.loaded = true;
+                if (other.mainBody == old) { other.transform.position += delta; other.loaded = false; } else if (other.mainBody == target) { other.transform.position += moved; other.loaded = true; }
             v.mainBody = target;
         }
 

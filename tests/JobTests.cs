@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -182,8 +183,11 @@ namespace KerbalDoom.Tests
                 g.Run("scene flight", "frames 300");
                 Assert.Contains("AMBIENT Mun spawned=3", g.Output);
                 foreach (DoomEnemy e in Enemies(g)) Assert.InRange(Vector3.Distance(e.Position.World, new Vector3(4, 0, 0)), 44f, 91f);
-                g.Run("goto Kerbin", "frames 800");
-                Assert.DoesNotContain("AMBIENT Kerbin", g.Output);
+                g.Run("goto Kerbin", "walk 2", "frames 800");
+                Assert.Contains("walked 2.0 m", g.Output); Assert.DoesNotContain("AMBIENT Kerbin", g.Output);
+                g.Run("goto Mun", "frames 300");
+                Assert.True(g.Host.Ship.loaded && Vector3.Distance(g.Host.Ship.transform.position, g.Host.Kerbal.transform.position) < 7f);
+                Assert.Equal(2, Regex.Matches(g.Output, "AMBIENT Mun spawned=[1-3]").Count);
             }
         }
 
