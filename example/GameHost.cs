@@ -190,7 +190,7 @@ namespace KerbalDoom.Example
         /// <summary>The active vessel lands on the body where it stands by the landing site: the bodies move so the site stays at the origin.</summary>
         void Goto(string name)
         {
-            CelestialBody target = name == "Kerbin" ? Kerbin : Mun, other = target == Kerbin ? Mun : Kerbin; Vessel v = FlightGlobals.ActiveVessel;
+            CelestialBody target = name == "Kerbin" ? Kerbin : Mun; Vessel v = FlightGlobals.ActiveVessel;
             if (v.mainBody == target) return;
             MoveTo(v, target); v.Landed = true; Frames(1);
         }

@@ -15,6 +15,7 @@ namespace KerbalDoom
         private DoomAssets assets;
         private bool open;
         private Vector2 scroll;
+        private const string OpeningStatus = "Сохраняются общие настройки мода. Изменения применяются при следующем входе в полёт.";
         private string status = "";
         private string assetPath = "";
         private readonly Dictionary<GraphicRaycaster, bool> nativeRaycasters = new Dictionary<GraphicRaycaster, bool>();
@@ -26,7 +27,7 @@ namespace KerbalDoom
             settings = DoomGlobalSettings.Load().Copy();
             status = settings.LoadError.Length > 0
                 ? "Ошибка настроек: " + settings.LoadError
-                : "Сохраняются общие настройки мода. Изменения применяются при следующем входе в полёт.";
+                : OpeningStatus;
             TryLoadArt();
         }
 
@@ -158,7 +159,7 @@ namespace KerbalDoom
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Прочитать WAD / обновить оформление"))
             {
-                status = "Сохраняются общие настройки мода. Изменения применяются при следующем входе в полёт.";
+                status = OpeningStatus;
                 TryLoadArt();
             }
             GUILayout.EndHorizontal();

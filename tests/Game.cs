@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using KerbalDoom.Example;
 using Xunit;
@@ -28,6 +29,7 @@ namespace KerbalDoom.Tests
         public void Run(params string[] lines) { foreach (string l in lines) Host.Run(l); }
         public string Output => Log.ToString();
         public KerbalDoomAddon Addon => KerbalDoomAddon.Instance;
+        public List<DoomEnemy> Enemies => Field<List<DoomEnemy>>("enemies");
         public T Field<T>(string name) => (T)typeof(KerbalDoomAddon).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Addon);
         public void Dispose() { UnityEngine.Engine.Clear(); Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); try { Directory.Delete(Root, true); } catch (IOException) { } }
     }

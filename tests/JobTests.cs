@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -11,8 +10,6 @@ namespace KerbalDoom.Tests
     /// <summary>One test a job, run as a player runs it through the example host.</summary>
     public class JobTests
     {
-        static List<DoomEnemy> Enemies(Game g) => g.Field<List<DoomEnemy>>("enemies");
-
         [Fact]
         public void MainMenuSettingsAreEditedAndSaved()
         {
@@ -89,9 +86,9 @@ namespace KerbalDoom.Tests
             {
                 g.Run("scene flight", "key F7", "click 5", "slider 1 20", "click +  Зомби-солдат");
                 Assert.Contains("SPAWN POSS count=5 total=5", g.Output);
-                foreach (DoomEnemy e in Enemies(g)) { Assert.Equal(0.08f, e.Position.World.y, 2); Assert.Equal(20f, Vector3.Distance(e.Position.World, new Vector3(4, 0, 0)), 0); }
+                foreach (DoomEnemy e in g.Enemies) { Assert.Equal(0.08f, e.Position.World.y, 2); Assert.Equal(20f, Vector3.Distance(e.Position.World, new Vector3(4, 0, 0)), 0); }
                 g.Run("click Убрать всех");
-                Assert.Empty(Enemies(g));
+                Assert.Empty(g.Enemies);
                 BoxCollider wall = new GameObject("wall").AddComponent<BoxCollider>(); wall.size = new Vector3(200, 200, 20); wall.transform.position = new Vector3(0, 50, 20);
                 g.Run("click +  Имп", "screen");
                 Assert.Contains("Нет свободного места", string.Join("\n", GUI.Drawn));
@@ -119,7 +116,6 @@ namespace KerbalDoom.Tests
             using (Game g = new Game())
             {
                 g.Run("scene flight", "key F7", "click +  Зомби-солдат", "key F7", "frames 300");
-                Assert.True(DoomScenario.Instance.Marines.Count == 0 || g.Field<int>("health") < 100);
                 Assert.True(g.Field<int>("health") < 100);
                 g.Run("switch Mun Base", "key F7", "click Настройки", "slider 4 3", "click Спавн", "click Убрать всех", "click +  Демон Pinky", "key F7", "frames 1500");
                 Assert.Contains("PART_DESTROYED", g.Output);
@@ -151,8 +147,8 @@ namespace KerbalDoom.Tests
             {
                 g.Run("scene flight", "key F7", "click Волны", "click Защищать: Mun Base", "key F7", "frames 760");
                 Assert.Contains("ВОЛНА 1: ", g.Output);
-                foreach (DoomEnemy e in Enemies(g)) { float d = Vector3.Distance(e.Position.World, Vector3.zero); Assert.InRange(d, 29f, 66f); }
-                foreach (DoomEnemy e in Enemies(g).ToArray()) e.Damage(10000, g.Addon);
+                foreach (DoomEnemy e in g.Enemies) { float d = Vector3.Distance(e.Position.World, Vector3.zero); Assert.InRange(d, 29f, 66f); }
+                foreach (DoomEnemy e in g.Enemies.ToArray()) e.Damage(10000, g.Addon);
                 g.Run("frames 2");
                 Assert.Contains("Волна 1 отбита!", g.Output); Assert.Equal(1, DoomInventory.Count(g.Host.Kerbal, "kdMedkit"));
                 Assert.Equal(1, DoomScenario.Instance.BestWave);
@@ -182,7 +178,7 @@ namespace KerbalDoom.Tests
             {
                 g.Run("scene flight", "frames 300");
                 Assert.Contains("AMBIENT Mun spawned=3", g.Output);
-                foreach (DoomEnemy e in Enemies(g)) Assert.InRange(Vector3.Distance(e.Position.World, new Vector3(4, 0, 0)), 44f, 91f);
+                foreach (DoomEnemy e in g.Enemies) Assert.InRange(Vector3.Distance(e.Position.World, new Vector3(4, 0, 0)), 44f, 91f);
                 g.Run("goto Kerbin", "walk 2", "frames 800");
                 Assert.Contains("walked 2.0 m", g.Output); Assert.DoesNotContain("AMBIENT Kerbin", g.Output);
                 g.Run("goto Mun", "frames 300");
@@ -199,7 +195,7 @@ namespace KerbalDoom.Tests
                 g.Run("scene flight", "key F7", "click Спавн", "click Бессмертие", "click Карты DOOM", "screen", "click MAP01", "click Загрузить карту рядом");
                 Assert.Contains("choice: [MAP01]", g.Output); Assert.Contains("MAP01 загружена", g.Output);
                 g.Run("click Войти кербалом", "frames 2");
-                Assert.Contains(Enemies(g), e => e.Spec.Prefix == "TROO");
+                Assert.Contains(g.Enemies, e => e.Spec.Prefix == "TROO");
                 g.Run("walk 9", "key E", "frames 120", "walk 7.5");
                 Assert.Equal(1, g.Field<DoomMapWorld>("mapWorld").Keys); Assert.Equal(1, DoomInventory.Count(g.Host.Kerbal, "kdShotgun"));
                 g.Run("walk 3", "key E", "frames 120", "walk 9");

@@ -161,10 +161,10 @@ namespace KerbalDoom.Tests
                 g.Run("scene flight", "key F7", "click 5", "slider 1 6", "click +  Зомби-солдат", "click Тест: HP", "key F7", "key F8");
                 DoomInventory.Give(g.Host.Kerbal, "kdChainsaw"); DoomInventory.Give(g.Host.Kerbal, "kdRocketLauncher");
                 g.Run("frames 50", "key Alpha7", "hold Mouse0", "frames 30", "release Mouse0");
-                Assert.All(g.Field<List<DoomEnemy>>("enemies"), e => Assert.Equal(20, e.Health));
+                Assert.All(g.Enemies, e => Assert.Equal(20, e.Health));
                 g.Run("key Alpha5", "hold Mouse0", "frames 30", "release Mouse0");
                 Assert.Equal(49, g.Field<int[]>("ammo")[2]);
-                Assert.True(g.Field<List<DoomEnemy>>("enemies").Count(e => e.Dead) >= 2);
+                Assert.True(g.Enemies.Count(e => e.Dead) >= 2);
             }
         }
 
