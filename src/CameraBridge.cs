@@ -53,9 +53,9 @@ namespace KerbalDoom
             // Throws instead of half-entering, because nothing has been saved yet at this point
             // and Exit would have nothing to restore.
             if (vessel == null || !Connect()) throw new InvalidOperationException("Flight camera is unavailable");
-            owner = vessel;
             eva = vessel.isEVA ? vessel.evaController : null;
             if (vessel.isEVA && eva == null) throw new InvalidOperationException("EVA controller unavailable");
+            owner = vessel;
             if (eva != null)
             {
                 walk = eva.walkSpeed; run = eva.runSpeed; strafe = eva.strafeSpeed;
@@ -89,7 +89,7 @@ namespace KerbalDoom
             heading = SafeTangent(vessel.transform.forward, up);
             // If the vessel's forward axis points almost straight up or down, the camera's forward
             // axis is used for the initial walking heading.
-            if (heading.sqrMagnitude < 0.1f) heading = SafeTangent(camera.forward, up);
+            if (Vector3.ProjectOnPlane(vessel.transform.forward, up).sqrMagnitude < 0.1f) heading = SafeTangent(camera.forward, up);
             Camera viewCamera = FlightCamera.fetch.mainCamera;
             // Lowers the near clip plane so nearby geometry is not cut off at head distance. The
             // old value is recorded so Exit can restore it.

@@ -51,8 +51,8 @@ namespace KerbalDoom
             try
             {
                 assets = new DoomAssets(assetPath);
-                // A failure to read this texture counts as a failed WAD here, and the catch below
-                // drops the archive.
+                // TryTexture returns null for a missing or unreadable title, so only a file that is
+                // not a WAD reaches the catch below.
                 assets.TryTexture("M_DOOM");
             }
             catch (Exception e)

@@ -33,8 +33,8 @@ namespace KerbalDoom {
         void Start() {
             Instance = this;
             DoomGlobalSettings global = DoomGlobalSettings.Load();
-            // Enum.Parse throws on an unknown key name, which would stop Start before settings are
-            // restored.
+            // Load has already replaced an unknown key name with its default, so Enum.Parse does not
+            // throw here.
             DoomEasterEggs.Reset(); wadPath = global.WadPath; toggleKey = (KeyCode)Enum.Parse(typeof(KeyCode), global.ToggleKey, true);
             menuKey = (KeyCode)Enum.Parse(typeof(KeyCode), global.MenuKey, true); ambientEnabled = global.AmbientSpawns; ambientLimit = global.AmbientLimit; audioSource = gameObject.AddComponent<AudioSource>(); audioSource.spatialBlend = 0f;
             RestoreSettings();
