@@ -37,7 +37,7 @@ namespace KerbalDoom
             int directory = BitConverter.ToInt32(bytes, 8);
             // Both sizes are widened to long so a hostile count or offset cannot overflow past the
             // length check; the cap of 100000 bounds the loop.
-            if (count < 0 || count > 100000 || directory < 12 || (long)directory + (long)count * 16L > bytes.Length)
+            if (count < 0 || count > 100000 || directory < 12 || directory + count * 16L > bytes.Length)
                 throw new InvalidDataException("Invalid WAD directory");
             for (int i = 0; i < count; i++)
             {
@@ -45,7 +45,7 @@ namespace KerbalDoom
                 // with zeros.
                 int p = directory + i * 16;
                 Lump lump = new Lump { Name = Encoding.ASCII.GetString(bytes, p + 8, 8).TrimEnd('\0'), Offset = BitConverter.ToInt32(bytes, p), Length = BitConverter.ToInt32(bytes, p + 4) };
-                if (lump.Offset < 0 || lump.Length < 0 || (long)lump.Offset + (long)lump.Length > bytes.Length)
+                if (lump.Offset < 0 || lump.Length < 0 || (long)lump.Offset + lump.Length > bytes.Length)
                     throw new InvalidDataException("Lump outside WAD");
                 lumps.Add(lump);
                 if (IsMap(lump.Name)) Maps.Add(lump.Name);
@@ -175,7 +175,7 @@ namespace KerbalDoom
             {
                 // In this record the count comes before the first seg index.
                 int p = i * 4; Subsectors[i] = new Subsector { Count = U(ssd,p), First = U(ssd,p+2) };
-                if (Subsectors[i].Count < 1 || (long)Subsectors[i].First + (long)Subsectors[i].Count > Segs.Length) throw new InvalidDataException("Subsector outside seg table");
+                if (Subsectors[i].Count < 1 || (long)Subsectors[i].First + Subsectors[i].Count > Segs.Length) throw new InvalidDataException("Subsector outside seg table");
             }
             byte[] nd = Required(fields, "NODES", 28);
             Nodes = new Node[nd.Length / 28];

@@ -41,7 +41,7 @@ namespace KerbalDoom
         private readonly BodyPoint anchor;
         private readonly Vector3 bodyForward;
         private readonly double startFloor;
-        private readonly List<UnityEngine.Mesh> meshes = new List<UnityEngine.Mesh>();
+        private readonly List<Mesh> meshes = new List<Mesh>();
         private readonly Dictionary<int, Motion> motions = new Dictionary<int, Motion>();
         private readonly List<KeyMarker> markers = new List<KeyMarker>();
         private readonly MapTextures textures;
@@ -525,7 +525,7 @@ namespace KerbalDoom
             // Meshes are created outside the root hierarchy, so destroying the root alone would
             // not free them.
             if (Root != null) UnityEngine.Object.Destroy(Root);
-            foreach (UnityEngine.Mesh mesh in meshes) UnityEngine.Object.Destroy(mesh);
+            foreach (Mesh mesh in meshes) UnityEngine.Object.Destroy(mesh);
             meshes.Clear();
             if (textures != null) textures.Dispose();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -26,10 +27,10 @@ namespace KerbalDoom
         public sealed class Patch { public int Width, Height, Left, Top; public byte[] Pixels; }
         public sealed class Sound { public int Rate; public float[] Samples; }
         private readonly byte[] data;
-        private readonly System.Collections.Generic.Dictionary<string, Entry> entries = new System.Collections.Generic.Dictionary<string, Entry>(System.StringComparer.OrdinalIgnoreCase);
-        private readonly System.Collections.Generic.Dictionary<string, string> spriteNames = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
-        private readonly System.Collections.Generic.HashSet<string> flippedSprites = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
-        public System.Collections.Generic.IEnumerable<string> Names { get { return entries.Keys; } }
+        private readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> spriteNames = new Dictionary<string, string>(StringComparer.Ordinal);
+        private readonly HashSet<string> flippedSprites = new HashSet<string>(StringComparer.Ordinal);
+        public IEnumerable<string> Names { get { return entries.Keys; } }
         public WadArchive(string path) : this(File.ReadAllBytes(path)) { }
         public WadArchive(byte[] bytes)
         {

@@ -8,7 +8,7 @@ namespace KerbalDoom
         /// Example: wave 1 gives 5 and wave 10 gives 23, capped at 30. Waves at or below 1 count as
         /// 1, and the long arithmetic avoids overflow for very large wave numbers.
         /// </summary>
-        public static int Size(int wave) { return (int)Math.Min(30L, 3L + (long)Math.Max(1L, wave) * 2L); }
+        public static int Size(int wave) { return (int)Math.Min(30L, 3L + Math.Max(1L, wave) * 2L); }
         public static bool Boss(int wave) { return wave > 0 && wave % 5 == 0; }
         public static int EnemyTier(int wave) { return wave < 3 ? 4 : wave < 5 ? 7 : 8; }
         /// <summary>
@@ -153,7 +153,7 @@ namespace KerbalDoom
             if (directional) { Vector3 a = Vector3.ProjectOnPlane(Direction, up), b = Vector3.ProjectOnPlane(camera.position - Position.World, up); if (a.sqrMagnitude > .0001f && b.sqrMagnitude > .0001f) { float angle = Vector3.SignedAngle(a, b, up); rotation = Mathf.RoundToInt((angle < 0 ? angle + 360 : angle) / 45f) % 8 + 1; } }
             char frame = animation[(int)(Age * 8) % animation.Length]; bool flip;
             string frameName = assets.Wad.FindSprite(spritePrefix, frame, rotation, out flip) ?? assets.Wad.FindSprite(spritePrefix, frame, 1, out flip);
-            this.sprite.SetFrame(frameName, flip, spriteScale); this.sprite.Face(camera, up);
+            sprite.SetFrame(frameName, flip, spriteScale); sprite.Face(camera, up);
         }
         public void Dispose() { if (sprite != null) sprite.Dispose(); UnityEngine.Object.Destroy(Visual); }
     }
