@@ -41,11 +41,11 @@ public sealed class DoomScenario : ScenarioModule {
         bool ambient; if(bool.TryParse(node.GetValue("ambient"),out ambient)) Ambient=ambient;
         // Marines from an earlier load are dropped; only MARINE nodes with a non-empty name are
         // kept, and a repeated name keeps the last one.
-        Marines.Clear(); string name; MarineState st;
-        foreach(ConfigNode m in node.GetNodes("MARINE")){ name=m.GetValue("name"); if(string.IsNullOrEmpty(name)) continue;
+        Marines.Clear();
+        foreach(ConfigNode m in node.GetNodes("MARINE")){ string name=m.GetValue("name"); if(string.IsNullOrEmpty(name)) continue;
             // Health is clamped to at least 1, so a loaded marine is never dead; a missing value
             // gives full health of 100.
-            st=new MarineState(){Health=(int)Read(m,"health",100f,1f,100f),Armor=(int)Read(m,"armor",0f,0f,200f),Weapon=(int)Read(m,"weapon",0f,0f,7f)};
+            MarineState st=new MarineState{Health=(int)Read(m,"health",100f,1f,100f),Armor=(int)Read(m,"armor",0f,0f,200f),Weapon=(int)Read(m,"weapon",0f,0f,7f)};
             // Each ammo slot is clamped to that slot's cap in DoomInventory.AmmoCaps.
             for(int i=0;i<4;i++) st.Ammo[i]=(int)Read(m,"ammo"+i,0f,0f,DoomInventory.AmmoCaps[i]);
             Marines[name]=st; } }

@@ -226,10 +226,10 @@ namespace KerbalDoom {
             nextAmbient-=dt; if (nextAmbient>0f || AliveCount()>=ambientLimit) return; nextAmbient=encounterInterval*UnityEngine.Random.Range(.8f,1.2f); if (!LoadAssets()) { assetsFailed=true; return; }
             // Spawn direction is the vessel's forward flattened to the ground, with fallbacks from
             // world axes.
-            int spawned=0; Vector3 center=v.transform.position, up=UpAt(center), forward=Vector3.ProjectOnPlane(v.transform.forward,up).normalized; if (forward.sqrMagnitude<.01f) { Vector3 alt=Vector3.Cross(up,Vector3.right); forward=alt.normalized; } if (forward.sqrMagnitude<.01f) { Vector3 alt=Vector3.Cross(up,Vector3.forward); forward=alt.normalized; }
+            int spawned=0; Vector3 center=v.transform.position, up=UpAt(center), forward=Vector3.ProjectOnPlane(v.transform.forward,up).normalized; if (forward.sqrMagnitude<.01f) forward=Vector3.Cross(up,Vector3.right).normalized; if (forward.sqrMagnitude<.01f) forward=Vector3.Cross(up,Vector3.forward).normalized;
             // Up to 3 monsters from 20 attempts, 45–90 m away. The last monster type is never
             // picked.
-            for (int atempt=0; atempt<20 && spawned<3 && AliveCount()<ambientLimit; atempt++) { Vector3 dir=Quaternion.AngleAxis(UnityEngine.Random.Range(0,360),up)*forward; int type=UnityEngine.Random.Range(0,MonsterSpec.All.Length-1); if (TrySpawnAt(type,center+dir*UnityEngine.Random.Range(45,90),up)) spawned++; }
+            for (int attempt=0; attempt<20 && spawned<3 && AliveCount()<ambientLimit; attempt++) { Vector3 dir=Quaternion.AngleAxis(UnityEngine.Random.Range(0,360),up)*forward; int type=UnityEngine.Random.Range(0,MonsterSpec.All.Length-1); if (TrySpawnAt(type,center+dir*UnityEngine.Random.Range(45,90),up)) spawned++; }
             Debug.Log("[KerbalDoom] AMBIENT "+worldBody.bodyName+" spawned="+spawned+" alive="+AliveCount()+" combat="+active);
         }
         bool TrySpawnAt(int type, Vector3 position, Vector3 up) {

@@ -61,8 +61,7 @@ namespace KerbalDoom {
         }
         int AliveCount() { int c=0; foreach(DoomEnemy e in enemies) if(!e.Dead) c++; return c; }
         void DrawMenu(int id) {
-            GUILayoutOption[] options = { GUILayout.ExpandWidth(true) };
-            Rect banner = GUILayoutUtility.GetRect(200, 62, options); DoomUi.DrawTitle(assets, banner);
+            DoomUi.DrawTitle(assets, GUILayoutUtility.GetRect(200, 62, GUILayout.ExpandWidth(true)));
             menuTab=GUILayout.Toolbar(menuTab,new[]{"Спавн","Снаряжение","Волны","Настройки","Карты DOOM"}); if (menuTab==4) { DrawMapMenu(); GUI.DragWindow(new Rect(0,0,420,23)); return; } if (menuTab!=0) { DrawExpansionMenu(); GUI.DragWindow(new Rect(0,0,420,23)); return; }
             GUILayout.Label("НЕЖИТЬ НА ПОВЕРХНОСТИ",title); GUILayout.Label("Бой приостановлен, пока открыто это меню.",small); GUILayout.Label("Автоспавн: другие миры, кроме Кербина. F8 не удаляет врагов.",small);
             GUILayout.BeginHorizontal(); GUILayout.Label("Количество: "+spawnCount,text,GUILayout.Width(145)); if(GUILayout.Button("1",button)) spawnCount=1; if(GUILayout.Button("5",button)) spawnCount=5; if(GUILayout.Button("10",button)) spawnCount=10; GUILayout.EndHorizontal();

@@ -262,7 +262,7 @@ namespace KerbalDoom
             int nextWave = wave + 1; Vector3 c = defendedShip.transform.position; Vector3 up = UpAt(c);
             // The spawn tangent is built from the world right axis, with the forward axis as a
             // fallback when up is nearly parallel to it.
-            Vector3 forward = Vector3.Cross(up, Vector3.right); Vector3 tangent = forward.normalized; if (tangent.sqrMagnitude < 0.01f) { forward = Vector3.Cross(up, Vector3.forward); tangent = forward.normalized; }
+            Vector3 tangent = Vector3.Cross(up, Vector3.right).normalized; if (tangent.sqrMagnitude < 0.01f) tangent = Vector3.Cross(up, Vector3.forward).normalized;
             int count = WaveRules.Size(nextWave);
             // Up to 8 placement attempts per wanted enemy, under the global cap of 64.
             for (int attempt = 0; attempt < count * 8 && waveEnemies.Count < count && enemies.Count < 64; attempt++)
