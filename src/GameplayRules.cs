@@ -110,7 +110,7 @@ namespace KerbalDoom
             bool flip; string sprite = assets.Wad.FindSprite(Spec.Prefix, frame, rotation, out flip) ?? assets.Wad.FindSprite(Spec.Prefix, frame, 1, out flip) ?? assets.Wad.FindSprite(Spec.Prefix, 'A', 1, out flip);
             // Scale comes from the height of the A1 frame so every frame keeps the same world
             // size; for example, a 2-unit spec with a 64-pixel sprite gives a scale of 1.
-            Renderer.sprite = assets.Sprite(sprite); Renderer.flipX = flip; string a = assets.Wad.FindSprite(Spec.Prefix, 'A', 1, out flip); var info = assets.Info(a); Renderer.transform.localScale = Vector3.one * (Spec.Height * 32f / Mathf.Max(1, info.Height));
+            Renderer.sprite = assets.Sprite(sprite); Renderer.flipX = flip; string firstFrame = assets.Wad.FindSprite(Spec.Prefix, 'A', 1, out flip); var info = assets.Info(firstFrame); Renderer.transform.localScale = Vector3.one * (Spec.Height * 32f / Mathf.Max(1, info.Height));
             Renderer.color = HurtAnimation > 0 ? new Color(1, .35f, .35f) : Color.white;
         }
         public void Dispose() { UnityEngine.Object.Destroy(Root); }
