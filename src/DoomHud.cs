@@ -79,11 +79,11 @@ namespace KerbalDoom
                 GUI.color = slotColor;
             }
             // Yellow current/max pairs: bullets, shells, rockets, cells.
-            int[] rows = { 5, 11, 17, 23 }, maximums = { 400, 100, 50, 600 };
+            int[] rows = { 5, 11, 17, 23 };
             for (int t = 0; t < 4; t++)
             {
                 Number(assets, Value(ammo, t), 288, rows[t], left, top, s, false, 3);
-                Number(assets, maximums[t], 314, rows[t], left, top, s, false, 3);
+                Number(assets, DoomInventory.AmmoCaps[t], 314, rows[t], left, top, s, false, 3);
             }
             for (int k = 0; k < 3; k++)
             {
